@@ -3,7 +3,6 @@
  * reports through progress.
  */
 using System;
-using Rentanix.PhotoStudio.Common;
 
 namespace Rentanix.PhotoStudio.Bootstrap
 {

@@ -4,7 +4,6 @@
  * built, so changing a message means rebuilding its users. Where a message has a second sentence,
  * it follows a \n, so a label shows it on its own line beneath the headline.
  */
-using Rentanix.PhotoStudio.Common;
 
 namespace Rentanix.PhotoStudio.Bootstrap
 {
