@@ -1,9 +1,8 @@
 /*
  * One short test a job, through the classes as Program joins them. The full run needs the
- * stand-in release server (stubs/serve) and the window tests a display (xvfb-run).
+ * stand-in release server (stubs/serve) and the window test a display (xvfb-run).
  */
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
