@@ -131,8 +131,10 @@ namespace Rentanix.PhotoStudio.Bootstrap
             } catch (TimeoutException ex) {
                 throw new BootstrapFailure("REGISTRY_TIMEOUT", "לא ניתן להתחבר לשרת ההורדות.\nבדוק את החיבור לאינטרנט ונסה שוב.", ex);
             } catch (WebException ex) {
+                cancellationToken.ThrowIfCancellationRequested();
                 throw new BootstrapFailure("REGISTRY_NETWORK", "לא ניתן להתחבר לשרת ההורדות.\nבדוק את החיבור לאינטרנט ונסה שוב.", ex);
             } catch (IOException ex) {
+                cancellationToken.ThrowIfCancellationRequested();
                 throw new BootstrapFailure("REGISTRY_IO", "לא ניתן להתחבר לשרת ההורדות.\nבדוק את החיבור לאינטרנט ונסה שוב.", ex);
             }
         }
@@ -225,8 +227,10 @@ namespace Rentanix.PhotoStudio.Bootstrap
             } catch (TimeoutException ex) {
                 throw new BootstrapFailure("PAYLOAD_TIMEOUT", "הורדת קובץ ההתקנה לא הושלמה.\nבדוק את החיבור לאינטרנט ונסה שוב.", ex);
             } catch (WebException ex) {
+                cancellationToken.ThrowIfCancellationRequested();
                 throw new BootstrapFailure("PAYLOAD_NETWORK", "הורדת קובץ ההתקנה לא הושלמה.\nבדוק את החיבור לאינטרנט ונסה שוב.", ex);
             } catch (IOException ex) {
+                cancellationToken.ThrowIfCancellationRequested();
                 throw new BootstrapFailure("PAYLOAD_IO", "הורדת קובץ ההתקנה לא הושלמה.\nבדוק את החיבור לאינטרנט ונסה שוב.", ex);
             } catch (OverflowException ex) {
                 throw new BootstrapFailure("PAYLOAD_SIZE", "אימות קובץ ההתקנה נכשל.\nהקובץ לא הופעל ונמחק.", ex);

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -50,8 +51,22 @@ namespace Rentanix.PhotoStudio.Bootstrap.Tests
         public long ContentLength { get { return Length ?? Bytes.Length; } }
         public Uri ResponseUri { get; set; }
         public string Location { get { return string.Empty; } }
-        public Stream Body { get { return _body ?? (_body = new MemoryStream(Bytes)); } }
+        public Stream Body { get { return _body ?? (_body = new MemoryStream(Bytes)); } set { _body = value; } }
         public void Dispose() { }
+    }
+
+    /// <summary>
+    /// A body whose read fails the way a request aborted by a cancel does: the token is already
+    /// cancelled and the read throws a WebException.
+    /// </summary>
+    internal sealed class AbortedBody : MemoryStream {
+        private readonly CancellationTokenSource _cancellation;
+        internal AbortedBody(CancellationTokenSource cancellation) { _cancellation = cancellation; }
+
+        public override int Read(byte[] buffer, int offset, int count) {
+            _cancellation.Cancel();
+            throw new WebException("The request was aborted.", WebExceptionStatus.RequestCanceled);
+        }
     }
 
     internal sealed class FakeTransport : IBootstrapTransport {

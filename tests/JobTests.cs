@@ -123,8 +123,12 @@ namespace Rentanix.PhotoStudio.Bootstrap.Tests
 
         [Fact]
         public void CancelledRunStartsNoInstaller() {
-            using (var scenario = new Scenario()) {
+            using (var scenario = new Scenario())
+            using (var cancellation = new CancellationTokenSource()) {
                 Assert.Equal("CANCELLED", scenario.Code(true, new CancellationToken(true)));
+                // A cancel mid-download aborts the request, so the body's read fails.
+                scenario.Download.Body = new AbortedBody(cancellation);
+                Assert.Equal("CANCELLED", scenario.Code(true, cancellation.Token));
                 Assert.Null(scenario.Launcher.Launched);
                 Assert.Empty(scenario.Leftovers());
             }
