@@ -61,7 +61,7 @@ namespace Rentanix.PhotoStudio.Bootstrap
             // screens.
             AutoScaleMode = AutoScaleMode.Dpi;
             AutoScaleDimensions = new SizeF(96, 96);
-            ClientSize = new Size(520, 330);
+            ClientSize = new Size(520, 360);
             MinimumSize = new Size(520, 330);
             Font = new Font("Segoe UI", 10, FontStyle.Regular, GraphicsUnit.Point);
             // Reuses the icon embedded in this executable.

@@ -4,6 +4,7 @@
  */
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -84,6 +85,13 @@ namespace Rentanix.PhotoStudio.Bootstrap.Tests
                 Assert.Equal(2, windows[2].Item1);
                 Assert.Contains("קוד תמיכה: UAC_CANCELLED", windows[2].Item2);
                 Assert.DoesNotContain("נסה שוב", windows[2].Item2);
+            }
+            // The trust notice's row is tall enough for every line of the notice.
+            using (var form = new BootstrapForm(MagnetsProduct.Create(), null)) {
+                form.CreateControl();
+                var notice = form.Controls[0].Controls[5];
+                Assert.StartsWith("נדרש חיבור לאינטרנט.", notice.Text);
+                Assert.InRange(notice.GetPreferredSize(new Size(notice.Width, 0)).Height, 1, notice.Height);
             }
         }
 
