@@ -97,7 +97,7 @@ namespace Rentanix.PhotoStudio.Bootstrap
         private string FetchRegistry(CancellationToken cancellationToken) {
             try {
                 ValidateRegistryOrigin(_configuration.RegistryUri);
-                using (var response = _transport.Open(_configuration.RegistryUri, 15000, cancellationToken)) {
+                using (var response = _transport.Open(_configuration.RegistryUri, BootstrapConstants.RegistryTimeoutMilliseconds, cancellationToken)) {
                     RejectRedirectOrUnexpectedResponseUri(response, _configuration.RegistryUri, "REGISTRY_REDIRECT");
                     if (response.StatusCode != 200) {
                         throw new BootstrapFailure(
@@ -111,10 +111,10 @@ namespace Rentanix.PhotoStudio.Bootstrap
                     }
                     // A ContentLength of -1, meaning no header, passes here. ReadBounded then
                     // enforces the same 262144-byte cap on the bytes actually read.
-                    if (response.ContentLength > 262144) {
+                    if (response.ContentLength > BootstrapConstants.MaxRegistryBytes) {
                         throw new BootstrapFailure("REGISTRY_TOO_LARGE", "פרטי הגרסה שהתקבלו אינם תקינים.\nנסה שוב מאוחר יותר או פנה לתמיכה.");
                     }
-                    var bytes = ReadBounded(response.Body, 262144, cancellationToken);
+                    var bytes = ReadBounded(response.Body, BootstrapConstants.MaxRegistryBytes, cancellationToken);
                     try {
                         // The decoder is built to throw, so invalid UTF-8 raises
                         // DecoderFallbackException instead of being replaced with substitute
@@ -177,7 +177,7 @@ namespace Rentanix.PhotoStudio.Bootstrap
                             // The 600000 ms total limit is checked only between reads. In
                             // HttpBootstrapTransport, a single stalled read is bounded by its
                             // 30000 ms read timeout.
-                            if (stopwatch.ElapsedMilliseconds > 600000) {
+                            if (stopwatch.ElapsedMilliseconds > BootstrapConstants.PayloadTotalTimeoutMilliseconds) {
                                 throw new TimeoutException("Payload total timeout.");
                             }
                             int read = response.Body.Read(buffer, 0, buffer.Length);

@@ -29,7 +29,7 @@ namespace Rentanix.PhotoStudio.Bootstrap
             // Timeout bounds getting the response, while ReadWriteTimeout bounds each later read
             // of the body stream to 30000 ms.
             request.Timeout = timeoutMilliseconds;
-            request.ReadWriteTimeout = 30000;
+            request.ReadWriteTimeout = BootstrapConstants.PayloadReadTimeoutMilliseconds;
             request.UserAgent = "RENTANIX-PhotoStudio-Bootstrap/1.1";
             request.Accept = "*/*";
             request.KeepAlive = true;

@@ -45,7 +45,7 @@ namespace Rentanix.PhotoStudio.Bootstrap
             try
             {
                 // Caps the input at 262144 characters and the nesting at 32 levels.
-                JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = 262144, RecursionLimit = 32 };
+                JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = BootstrapConstants.MaxRegistryBytes, RecursionLimit = 32 };
                 raw = serializer.DeserializeObject(json);
             }
             catch (BootstrapFailure)
@@ -65,7 +65,7 @@ namespace Rentanix.PhotoStudio.Bootstrap
             // Schema must be exactly 2 and contract must be 1 or 2. Anything else means this
             // launcher cannot read the catalogue, so the user is told to get a newer launcher
             // instead of being shown a data error.
-            if (schema != 2 || contract < 1 || contract > 2)
+            if (schema != BootstrapConstants.SupportedSchemaVersion || contract < BootstrapConstants.MinimumContractVersion || contract > BootstrapConstants.SupportedContractVersion)
             {
                 throw new BootstrapFailure("BOOTSTRAP_UPDATE_REQUIRED", "נדרשת גרסה חדשה יותר של מתקין RENTANIX Photostudio.\nהורד אותה ממרכז ההורדות הרשמי.");
             }
@@ -139,7 +139,7 @@ namespace Rentanix.PhotoStudio.Bootstrap
             {
                 throw new BootstrapFailure("REGISTRY_MINIMUM_CONTRACT", "פרטי הגרסה שהתקבלו אינם תקינים.\nנסה שוב מאוחר יותר או פנה לתמיכה.");
             }
-            if (minimumContract > 2)
+            if (minimumContract > BootstrapConstants.SupportedContractVersion)
             {
                 throw new BootstrapFailure("BOOTSTRAP_UPDATE_REQUIRED", "נדרשת גרסה חדשה יותר של מתקין RENTANIX Photostudio.\nהורד אותה ממרכז ההורדות הרשמי.");
             }
@@ -156,7 +156,7 @@ namespace Rentanix.PhotoStudio.Bootstrap
             long size = RequirePositiveLong(payload, "size_bytes", "REGISTRY_SIZE");
             // Sizes above 2147483648 bytes (2 GiB) are refused; with the positive check this keeps
             // the size within 1..2147483648.
-            if (size > 2147483648L)
+            if (size > BootstrapConstants.MaxPayloadBytes)
             {
                 throw new BootstrapFailure("REGISTRY_SIZE", "פרטי הגרסה שהתקבלו אינם תקינים.\nנסה שוב מאוחר יותר או פנה לתמיכה.");
             }

@@ -102,7 +102,7 @@ namespace Rentanix.PhotoStudio.Bootstrap
                 // Required space is the payload size plus 64 MiB (67108864 bytes); a
                 // 500000000-byte payload needs 567108864 free bytes. checked turns an overflow
                 // into a DISK_SPACE failure instead of a wrapped negative number.
-                required = checked(release.SizeBytes + (64L * 1024L * 1024L));
+                required = checked(release.SizeBytes + BootstrapConstants.DiskSafetyMarginBytes);
             }
             catch (OverflowException ex)
             {
