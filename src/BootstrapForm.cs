@@ -244,8 +244,7 @@ namespace Rentanix.PhotoStudio.Bootstrap
                 _progressBar.Style = ProgressBarStyle.Continuous;
                 // Capped at 100 in case more bytes arrive than announced, and 0 when the total is
                 // zero or unknown; for example, 52,428,800 of 104,857,600 bytes gives 50.
-                int progress = info.TotalBytes > 0 ? (int)Math.Min(100, info.DownloadedBytes * 100 / info.TotalBytes) : 0;
-                _progressBar.Value = progress;
+                _progressBar.Value = info.TotalBytes > 0 ? (int)Math.Min(100, info.DownloadedBytes * 100 / info.TotalBytes) : 0;
                 _detailLabel.Text = FormatMegabytes(info.DownloadedBytes) + " / " + FormatMegabytes(info.TotalBytes);
             }
             else if (info.Stage == BootstrapStage.Verifying)

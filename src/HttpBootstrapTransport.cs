@@ -36,10 +36,8 @@ namespace Rentanix.PhotoStudio.Bootstrap
             // On cancellation, Abort makes the pending request fail with a WebException, which is
             // how cancellation reaches a blocking GetResponse.
             var registration = cancellationToken.Register(() => request.Abort());
-            HttpWebResponse success;
             try {
-                success = (HttpWebResponse)request.GetResponse();
-                return new HttpNetworkResponse(success, registration);
+                return new HttpNetworkResponse((HttpWebResponse)request.GetResponse(), registration);
             } catch (WebException ex) {
                 var failedResponse = ex.Response as HttpWebResponse;
                 // A WebException that still carries an HTTP response, such as a 404, is returned

@@ -9,8 +9,7 @@ namespace Rentanix.PhotoStudio.Bootstrap
         {
             // A null text fails the same way as malformed JSON.
             if (text == null) throw new BootstrapFailure("REGISTRY_JSON", "פרטי הגרסה שהתקבלו אינם תקינים.\nנסה שוב מאוחר יותר או פנה לתמיכה.");
-            Parser parser = new Parser(text);
-            parser.ParseDocument();
+            new Parser(text).ParseDocument();
         }
 
         private sealed class Parser
